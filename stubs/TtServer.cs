@@ -25,7 +25,12 @@ public class TtServer
     private static readonly string[] Fields = { "period", "start", "end", "title", "place", "teacher" };
     private readonly HttpListener listener = new HttpListener();
     private readonly Dictionary<string, Student> students = new Dictionary<string, Student>();
-    private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+
+    /// <summary>A new serializer each use, since requests are handled on several threads.</summary>
+    private static JavaScriptSerializer Json()
+    {
+        return new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+    }
 
     public TtServer(int port)
     {
@@ -98,7 +103,7 @@ public class TtServer
             {
                 using (StreamReader r = new StreamReader(req.InputStream, Encoding.UTF8))
                 {
-                    body = json.DeserializeObject(r.ReadToEnd()) as Dictionary<string, object> ?? body;
+                    body = Json().DeserializeObject(r.ReadToEnd()) as Dictionary<string, object> ?? body;
                 }
             }
             Reply(ctx.Response, 200, Route(route, body, st, req.Headers["X-Client"]));
@@ -113,7 +118,8 @@ public class TtServer
         }
     }
 
-    private Dictionary<string, object> Route(string route, Dictionary<string, object> body, Student st, string client)
+    /// <summary>The reply's JSON, written under the student's lock.</summary>
+    private string Route(string route, Dictionary<string, object> body, Student st, string client)
     {
         // Recognition is slow, so it runs before the student's lock is taken.
         List<Dictionary<string, object>> found = route == "POST /tt/upload" ? Recognise(body) : null;
@@ -126,7 +132,7 @@ public class TtServer
                     Dictionary<string, object> tt = new Dictionary<string, object>();
                     tt["courses"] = st.Courses;
                     reply["timetable"] = tt;
-                    return Snapshot(reply);
+                    return Json().Serialize(reply);
                 case "POST /tt/course/add":
                     st.Courses.Add(Fill(NewCourse(st), body));
                     break;
@@ -148,7 +154,7 @@ public class TtServer
                     if (found.Count == 0)
                     {
                         reply["error"] = "未识别到课程";
-                        return Snapshot(reply);
+                        return Json().Serialize(reply);
                     }
                     foreach (Dictionary<string, object> c in found) st.Courses.Add(Fill(NewCourse(st), c));
                     break;
@@ -157,14 +163,8 @@ public class TtServer
             }
             Notify(st, client);
             reply["ok"] = true;
-            return Snapshot(reply);
+            return Json().Serialize(reply);
         }
-    }
-
-    /// <summary>A copy made under the student's lock, so the reply is written without it.</summary>
-    private Dictionary<string, object> Snapshot(Dictionary<string, object> reply)
-    {
-        return (Dictionary<string, object>)json.DeserializeObject(json.Serialize(reply));
     }
 
     private static Dictionary<string, object> NewCourse(Student st)
@@ -310,11 +310,11 @@ public class TtServer
         return c;
     }
 
-    private void Reply(HttpListenerResponse resp, int status, Dictionary<string, object> body)
+    private static void Reply(HttpListenerResponse resp, int status, string body)
     {
         try
         {
-            byte[] b = Encoding.UTF8.GetBytes(json.Serialize(body));
+            byte[] b = Encoding.UTF8.GetBytes(body);
             resp.StatusCode = status;
             resp.ContentType = "application/json; charset=utf-8";
             resp.ContentLength64 = b.Length;
@@ -327,11 +327,11 @@ public class TtServer
         }
     }
 
-    private static Dictionary<string, object> Error(string message)
+    private static string Error(string message)
     {
         Dictionary<string, object> e = new Dictionary<string, object>();
         e["error"] = message;
-        return e;
+        return Json().Serialize(e);
     }
 
     private class HttpError : Exception
