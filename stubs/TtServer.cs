@@ -119,7 +119,7 @@ public class TtServer
     }
 
     /// <summary>The reply's JSON, written under the student's lock.</summary>
-    private string Route(string route, Dictionary<string, object> body, Student st, string client)
+    private static string Route(string route, Dictionary<string, object> body, Student st, string client)
     {
         // Recognition is slow, so it runs before the student's lock is taken.
         List<Dictionary<string, object>> found = route == "POST /tt/upload" ? Recognise(body) : null;
@@ -234,7 +234,7 @@ public class TtServer
 
     // ───────────────────────── recognition ─────────────────────────
 
-    private List<Dictionary<string, object>> Recognise(Dictionary<string, object> body)
+    private static List<Dictionary<string, object>> Recognise(Dictionary<string, object> body)
     {
         List<Dictionary<string, object>> found = new List<Dictionary<string, object>>();
         object[] images = (body.ContainsKey("images") ? body["images"] as object[] : null) ?? new object[0];
