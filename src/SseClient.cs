@@ -11,8 +11,9 @@ public class SseClient
 {
     private readonly string _url;
     private readonly Action<string, string> _onFrame;
-    private Thread _thread;
+    private volatile Thread _thread;
     private volatile bool _stop;
+    private volatile HttpWebRequest _req;
 
     public SseClient(string url, Action<string, string> onFrame)
     {
@@ -30,14 +31,20 @@ public class SseClient
     public void Stop()
     {
         _stop = true;
+        // Aborting the open request ends a read that would otherwise wait on an idle stream.
+        HttpWebRequest req = _req;
+        if (req != null) req.Abort();
     }
+
+    /// <summary>True after Stop, and for a reader thread that a later Start has replaced.</summary>
+    private bool Stopped { get { return _stop || _thread != Thread.CurrentThread; } }
 
     private void Run()
     {
-        while (!_stop)
+        while (!Stopped)
         {
             Listen();
-            if (_stop) return;
+            if (Stopped) return;
             try { Thread.Sleep(3000); }
             catch { }
         }
@@ -46,10 +53,12 @@ public class SseClient
     private bool Listen()
     {
         HttpWebRequest req = (HttpWebRequest)WebRequest.Create(_url);
+        _req = req;
         req.Method = "GET";
         req.Accept = "text/event-stream";
         req.Timeout = 10000;
-        // -1 lets an idle stream wait forever; Timeout covers only getting the response.
+        // -1 lets an idle stream wait until Stop aborts it; Timeout covers only getting the
+        // response.
         req.ReadWriteTimeout = -1;
         try
         {
@@ -57,7 +66,7 @@ public class SseClient
             using (StreamReader r = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
             {
                 StringBuilder buf = new StringBuilder();
-                while (!_stop)
+                while (!Stopped)
                 {
                     string line = r.ReadLine();
                     // Null means the server closed the stream; Run reconnects after 3 s.

@@ -153,6 +153,20 @@ public class JobTests
             Ui.Outside("/tt/course/add", Maths);
             ui.WaitState("测试 · 共 1 门课");
             Assert.Equal("高数", ui.Cards()[0].Split('|')[0]);
+
+            // Stopped and started again on an idle stream, a client reads each frame once.
+            int frames = 0;
+            SseClient again = new SseClient(AppSession.TtStreamUrl, delegate { frames++; });
+            Ui.Get<SseClient>(ui.Form, "sse").Stop();
+            again.Start();
+            Ui.Idle(1000);
+            again.Stop();
+            again.Start();
+            Ui.Idle(4000);
+            Ui.Outside("/tt/clear", "{}");
+            Ui.Idle(1000);
+            again.Stop();
+            Assert.Equal(1, frames);
         }
     }
 
