@@ -20,6 +20,7 @@ public class PaneTt : UserControl
     private System.Windows.Forms.Timer shotTimer;
     private List<Dictionary<string, object>> courses;
     private readonly Queue<Action> pending;
+    private ContextMenuStrip cardMenu;
 
     /// <summary>
     /// Index 0 is the entry for no weekday; indices 1 to 7 equal the stored day values, so a day
@@ -139,7 +140,14 @@ public class PaneTt : UserControl
 
     private void Render()
     {
-        // Rebuilt from scratch on each load, so cards always match the current courses list.
+        // Rebuilt from scratch on each load, so cards always match the current courses list. Old
+        // cards are disposed with the fonts their labels own.
+        while (scrollPanel.Controls.Count > 0)
+        {
+            Control old = scrollPanel.Controls[0];
+            foreach (Control l in old.Controls) l.Font.Dispose();
+            old.Dispose();
+        }
         scrollPanel.Controls.Clear();
         int y = 12;
         // Card width comes from the panel's client width at render time, minus a 12 px margin on
@@ -230,7 +238,9 @@ public class PaneTt : UserControl
 
     private void ShowCourseMenu(Dictionary<string, object> c)
     {
-        ContextMenuStrip menu = new ContextMenuStrip();
+        // Only the last card menu is kept; the one before it is closed by now and is disposed.
+        if (cardMenu != null) cardMenu.Dispose();
+        ContextMenuStrip menu = cardMenu = new ContextMenuStrip();
         menu.BackColor = Theme.Card2;
         bool muted = IsMuted(c);
         ToolStripMenuItem edit = new ToolStripMenuItem("编辑");
@@ -309,19 +319,20 @@ public class PaneTt : UserControl
     /// <summary>手动添加 / 编辑一条日程（existing 为 null 表示新增）</summary>
     private void ShowCourseDialog(Dictionary<string, object> existing)
     {
-        CourseDialog dlg = new CourseDialog(existing);
-        dlg.BackColor = Theme.Bg;
-        if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        // The title is checked on the UI thread before any request, so an empty or blank title
-        // never reaches the server.
-        if (dlg.Title.Trim() == "")
+        Dictionary<string, object> p = new Dictionary<string, object>();
+        // The dialog's fields are read here on the UI thread, and the dialog is disposed before
+        // the request goes to a worker.
+        using (CourseDialog dlg = new CourseDialog(existing))
         {
-            MessageBox.Show("请填写课程名称", "校园墙");
-            return;
-        }
-        ThreadPool.QueueUserWorkItem(delegate
-        {
-            Dictionary<string, object> p = new Dictionary<string, object>();
+            dlg.BackColor = Theme.Bg;
+            if (dlg.ShowDialog(this) != DialogResult.OK) return;
+            // The title is checked on the UI thread before any request, so an empty or blank title
+            // never reaches the server.
+            if (dlg.Title.Trim() == "")
+            {
+                MessageBox.Show("请填写课程名称", "校园墙");
+                return;
+            }
             // Day index 0 is the no-day entry, so the "day" key is left out rather than sent as 0.
             if (dlg.Day >= 1 && dlg.Day <= 7) p["day"] = dlg.Day;
             p["period"] = dlg.Period.Trim();
@@ -330,6 +341,9 @@ public class PaneTt : UserControl
             p["title"] = dlg.Title.Trim();
             p["place"] = dlg.Place.Trim();
             p["teacher"] = dlg.Teacher.Trim();
+        }
+        ThreadPool.QueueUserWorkItem(delegate
+        {
             string path;
             if (existing == null)
             {
@@ -384,24 +398,26 @@ public class PaneTt : UserControl
 
     private void OnPick(object sender, EventArgs e)
     {
-        OpenFileDialog dlg = new OpenFileDialog();
-        dlg.Multiselect = true;
-        dlg.Filter = "图片|*.jpg;*.jpeg;*.png;*.webp";
-        if (dlg.ShowDialog() != DialogResult.OK) return;
-        List<string> urls;
-        try
+        using (OpenFileDialog dlg = new OpenFileDialog())
         {
-            urls = new List<string>();
-            // One unreadable file aborts the whole batch, so no image in it is uploaded.
-            foreach (string f in dlg.FileNames)
+            dlg.Multiselect = true;
+            dlg.Filter = "图片|*.jpg;*.jpeg;*.png;*.webp";
+            if (dlg.ShowDialog() != DialogResult.OK) return;
+            List<string> urls;
+            try
             {
-                urls.Add(AppSession.FileToDataUrl(f, 1280, 85L));
+                urls = new List<string>();
+                // One unreadable file aborts the whole batch, so no image in it is uploaded.
+                foreach (string f in dlg.FileNames)
+                {
+                    urls.Add(AppSession.FileToDataUrl(f, 1280, 85L));
+                }
+                DoUpload(urls);
             }
-            DoUpload(urls);
-        }
-        catch (Exception ex)
-        {
-            Ui(delegate { lblState.Text = "图片读取失败：" + ex.Message; });
+            catch (Exception ex)
+            {
+                Ui(delegate { lblState.Text = "图片读取失败：" + ex.Message; });
+            }
         }
     }
 
@@ -466,11 +482,12 @@ public class PaneTt : UserControl
     private void Ui(Action a)
     {
         // BeginInvoke needs a window handle, so results that come back from worker threads before
-        // the pane has a handle are queued here and replayed from HandleCreated.
-        if (IsHandleCreated) BeginInvoke(a);
-        else
+        // the pane has a handle are queued here and replayed from HandleCreated. The check shares
+        // FlushPending's lock, so nothing is queued after the replay has run.
+        lock (pending)
         {
-            lock (pending) pending.Enqueue(a);
+            if (IsHandleCreated) BeginInvoke(a);
+            else pending.Enqueue(a);
         }
     }
 

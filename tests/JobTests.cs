@@ -64,8 +64,10 @@ public class JobTests
     {
         using (Ui ui = Ui.Open(Physics))
         {
+            Control card = Ui.Get<Panel>(ui.Pane, "scrollPanel").Controls[0];
             ui.Call("ToggleMute", ui.Course(0), true);
             Ui.Pump(delegate { return ui.Cards()[0].StartsWith("🔕 物理|"); }, 10000);
+            Assert.True(card.IsDisposed);
             Assert.Equal(Theme.Sub, Ui.Get<Panel>(ui.Pane, "scrollPanel").Controls[0].Controls[0].ForeColor);
             ui.Call("ToggleMute", ui.Course(0), false);
             Ui.Pump(delegate { return ui.Cards()[0].StartsWith("物理|"); }, 10000);
