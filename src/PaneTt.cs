@@ -166,7 +166,7 @@ public class PaneTt : UserControl
         string title = (muted ? "🔕 " : "") + AppSession.GetStr(c, "title");
         string sub = BuildSub(c);
         Panel row = new Panel { BackColor = Theme.Card, Location = new Point(12, y), Width = width - 24, Height = 64 };
-        Label lbl = new Label { Text = title, ForeColor = muted ? Theme.Sub : Theme.Text, Font = new Font("Microsoft YaHei", 10.5f), AutoSize = true, Location = new Point(14, 12), BackColor = Color.Transparent };
+        Label lbl = new Label { Text = title, ForeColor = muted ? Theme.Sub : Theme.Text, Font = new Font(Theme.FontFamily, 10.5f), AutoSize = true, Location = new Point(14, 12), BackColor = Color.Transparent };
         Label lblSub = new Label { Text = sub, ForeColor = Theme.Sub, Font = Theme.FontSub, AutoSize = true, Location = new Point(14, 36), BackColor = Color.Transparent };
         row.Controls.Add(lbl);
         row.Controls.Add(lblSub);
