@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Windows.Forms;
 
 internal static class Program
@@ -7,10 +8,10 @@ internal static class Program
     private static void Main()
     {
         // Opt in to TLS 1.1 and 1.2, which .NET Framework 4.5 leaves off by default.
-        System.Net.ServicePointManager.SecurityProtocol =
-            System.Net.SecurityProtocolType.Tls |
-            System.Net.SecurityProtocolType.Tls11 |
-            System.Net.SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol =
+            SecurityProtocolType.Tls |
+            SecurityProtocolType.Tls11 |
+            SecurityProtocolType.Tls12;
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         Application.Run(new MainForm());

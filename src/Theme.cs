@@ -23,14 +23,14 @@ public static class Theme
     /// <summary>
     /// Every read of these three getters creates a new Font the caller owns.
     /// </summary>
-    public static Font FontTitle { get { return new Font(FontFamily, 12, System.Drawing.FontStyle.Bold); } }
+    public static Font FontTitle { get { return new Font(FontFamily, 12, FontStyle.Bold); } }
     public static Font FontSub { get { return new Font(FontFamily, 8.5f); } }
 
     // 气泡颜色
-    public static readonly Color BubbleMe = Theme.Blue;
+    public static readonly Color BubbleMe = Blue;
     /// <summary>
     /// Static initialisers run in declaration order, so Blue and Card2 must stay declared above
     /// these.
     /// </summary>
-    public static readonly Color BubbleOther = Theme.Card2;
+    public static readonly Color BubbleOther = Card2;
 }
