@@ -19,18 +19,14 @@ public static class Theme
     public static readonly Color Danger = Color.FromArgb(0xE5, 0x73, 0x73);
 
     // 字号
+    // Every read of these three getters creates a new Font the caller owns.
     public static Font FontText { get { return new Font(FontFamily, 9.5f); } }
-    /// <summary>
-    /// Every read of these three getters creates a new Font the caller owns.
-    /// </summary>
     public static Font FontTitle { get { return new Font(FontFamily, 12, FontStyle.Bold); } }
     public static Font FontSub { get { return new Font(FontFamily, 8.5f); } }
 
     // 气泡颜色
+    // Static initialisers run in declaration order, so Blue and Card2 must stay declared above
+    // these.
     public static readonly Color BubbleMe = Blue;
-    /// <summary>
-    /// Static initialisers run in declaration order, so Blue and Card2 must stay declared above
-    /// these.
-    /// </summary>
     public static readonly Color BubbleOther = Card2;
 }
