@@ -466,12 +466,12 @@ public class PaneTt : UserControl
 
     // ───────────────────────── 通用 ─────────────────────────
 
-    private static List<Dictionary<string, object>> ToList(Dictionary<string, object> j, string k)
+    private static List<Dictionary<string, object>> ToList(Dictionary<string, object> json, string key)
     {
         List<Dictionary<string, object>> list = new List<Dictionary<string, object>>();
         // A null response gives an empty list, and entries that are not objects are skipped.
-        if (j == null) return list;
-        foreach (object o in AppSession.GetArr(j, k))
+        if (json == null) return list;
+        foreach (object o in AppSession.GetArr(json, key))
         {
             Dictionary<string, object> d = AppSession.AsDict(o);
             if (d != null) list.Add(d);
